@@ -171,6 +171,8 @@ namespace ConteoExpress {
                 Registro.Escribir("Ventana lista (WebView2 " + version + ").");
                 return true;
             } catch (Exception ex) {
+                // Drops a control whose start failed, so the next Mostrar does not add another.
+                if (web != null) { Controls.Remove(web); web.Dispose(); web = null; }
                 Registro.Escribir("No se pudo iniciar WebView2: " + ex);
                 Texto("No se pudo iniciar la ventana del conteo.\n\n" + ex.Message + "\n\nAvisa a TI.");
                 return false;
