@@ -16,7 +16,7 @@ using Jint.Native;
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2CapturePreviewImageFormat { Png, Jpeg }
+    public enum CoreWebView2CapturePreviewImageFormat { Png }
     public enum CoreWebView2WebErrorStatus { Unknown, Timeout, CannotConnect }
 
     public class CoreWebView2Environment
@@ -131,7 +131,7 @@ namespace Microsoft.Web.WebView2.Core
             using (Bitmap imagen = new Bitmap(Math.Max(1, control.Width), Math.Max(1, control.Height)))
             {
                 using (Graphics g = Graphics.FromImage(imagen)) control.Pintar(g);
-                imagen.Save(destino, formato == CoreWebView2CapturePreviewImageFormat.Png ? ImageFormat.Png : ImageFormat.Jpeg);
+                imagen.Save(destino, ImageFormat.Png);
             }
             return Task.FromResult(0);
         }
