@@ -51,10 +51,10 @@ namespace ConteoExpress
             ToolStripMenuItem abrir = new ToolStripMenuItem("Abrir Conteo Express");
             abrir.Font = new Font(abrir.Font, FontStyle.Bold);
             abrir.Click += delegate(object sender, EventArgs e) { MostrarVentana(); };
-            ToolStripMenuItem salirMenu = new ToolStripMenuItem("Estado de este equipo…");
-            salirMenu.Click += delegate(object sender, EventArgs e) { MostrarEstado(); };
+            ToolStripMenuItem estadoMenu = new ToolStripMenuItem("Estado de este equipo…");
+            estadoMenu.Click += delegate(object sender, EventArgs e) { MostrarEstado(); };
             menu.Items.Add(abrir);
-            menu.Items.Add(salirMenu);
+            menu.Items.Add(estadoMenu);
 
             icono = new NotifyIcon();
             icono.Icon = ventanaIcono;
