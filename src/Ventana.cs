@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Net;
@@ -263,7 +264,7 @@ namespace ConteoExpress {
                     return;
                 }
 
-                var datos = new System.Collections.Generic.Dictionary<string, object>();
+                var datos = new Dictionary<string, object>();
                 datos["token"] = tokenCargado;
                 datos["hostname"] = Config.Equipo;
                 datos["version"] = "0.2.1";
@@ -291,7 +292,7 @@ namespace ConteoExpress {
         private void AlMensaje(object o, CoreWebView2WebMessageReceivedEventArgs e) {
             try {
                 var js = new JavaScriptSerializer();
-                var d = js.Deserialize<System.Collections.Generic.Dictionary<string, object>>(e.WebMessageAsJson);
+                var d = js.Deserialize<Dictionary<string, object>>(e.WebMessageAsJson);
                 string ev = Api.Texto(d, "evento");
                 if (ev == "estado") {
                     // The close lock follows each state message from the page.
