@@ -44,8 +44,7 @@ namespace ConteoExpress
             // Reading Handle forces the window handle to exist now, so EnInterfaz can BeginInvoke
             // from pool threads even if the window was never shown; KeepAlive keeps the read from
             // being dropped.
-            IntPtr forzarHandle = ventana.Handle; // se crea SIEMPRE antes de usarla, para poder invocarla desde otros hilos
-            GC.KeepAlive(forzarHandle);
+            GC.KeepAlive(ventana.Handle); // se crea SIEMPRE antes de usarla, para poder invocarla desde otros hilos
 
             ContextMenuStrip menu = new ContextMenuStrip();
             ToolStripMenuItem abrir = new ToolStripMenuItem("Abrir Conteo Express");
